@@ -1,0 +1,18 @@
+using System;
+
+using String = System.String;
+
+
+namespace ZALBEVIA.CIDL
+{
+    /// <summary>
+    /// Vector and Comment may stay null when not supplied.
+    /// </summary>
+    public class CidlParameter
+    {
+    public String Name;
+    public String Type;
+    public String Vector;
+    public String Comment;
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+using String = System.String;
+
+
+
+namespace ZALBEVIA.CIDL
+{
+    /// <summary>
+    /// Pairs a Master interface with a Target interface.
+    /// </summary>
+    public class ClonInterface
+    {
+        public CidlInterface Master;
+        public CidlInterface Target;
+    }
+}
