@@ -129,7 +129,11 @@ namespace ZALBEVIA.CIDL
                     return;
                 }
                 
-                LoadXml(args[1], 0, null);
+                // LoadXml has already reported a file that fails to load; no output is written.
+                if (!LoadXml(args[1], 0, null))
+                {
+                    return;
+                }
 
                 if (HasOdl)
                 {
@@ -888,7 +892,8 @@ namespace ZALBEVIA.CIDL
                         HeaderWriter.Write("{0} __ZALBEVIA_CALLTYPE {1}({2} __ZALBEVIA_VAL _object",
                             (myMethod == null) ? "VNPIVOID" : myMethod.Type,
                             myFunction.Name,
-                            (myFunction.Class == null) ? "VNPIVOID" : myFunction.Class.Category.GetThisType());
+                            (myFunction.Class == null) ? "VNPIVOID"
+                                : (myFunction.Class.Category == null) ? "VNPIVOID __ZALBEVIA_PTR" : myFunction.Class.Category.GetThisType());
 
                         if (myMethod != null)
                         {
@@ -1082,7 +1087,8 @@ namespace ZALBEVIA.CIDL
                         {
                             if (LModifier == null || !CidlKnownModifiers.IsImport(LModifier))
                             {
-                                HeaderWriter.Write("{0} __ZALBEVIA_CALLTYPE {1}( {2} __ZALBEVIA_VAL Object", mmparent.Type, fn.Name, fn.Class.Category.GetThisType());
+                                HeaderWriter.Write("{0} __ZALBEVIA_CALLTYPE {1}( {2} __ZALBEVIA_VAL Object", mmparent.Type, fn.Name,
+                                    (fn.Class.Category == null) ? "VNPIVOID __ZALBEVIA_PTR" : fn.Class.Category.GetThisType());
 
                                 foreach (CidlParameter param in mmparent.Parameters)
                                 {
@@ -1678,24 +1684,25 @@ namespace ZALBEVIA.CIDL
             }
 
             HeaderWriter.WriteLine("typedef struct _s_vtbl_{0} {{", myInterface.Name);
-            GenIdlMethods(myInterface);
+            GenIdlMethods(myInterface, myInterface.Category);
             HeaderWriter.WriteLine("}}  _vtbl_{0};", myInterface.Name);
 
             HeaderWriter.WriteLine();
         }
 
-        public void GenIdlMethods(CidlInterface myInterface)
+        public void GenIdlMethods(CidlInterface myInterface, CidlCategory myCategory)
         {
             // Base methods are written first, so a derived vtable starts with its bases' slots;
-            // GenerateImp fills the slots in the same order.
-            if (myInterface.Category == null)
-                return;
+            // GenerateImp fills the slots in the same order. A base in no category takes
+            // myCategory, the category of the interface that inherits it.
+            if (myInterface.Category != null)
+                myCategory = myInterface.Category;
 
             foreach (CidlInterface nI in myInterface.Inherits)
             {
                 if (nI != null)
                 {
-                    GenIdlMethods(nI);
+                    GenIdlMethods(nI, myCategory);
                 }
             }
 
@@ -1705,7 +1712,7 @@ namespace ZALBEVIA.CIDL
                     HeaderWriter.Write("   {0} ( __ZALBEVIA_CALLTYPE __ZALBEVIA_PTR {1} )( {2} __ZALBEVIA_VAL Object", 
                         method.Type, 
                         method.Name, 
-                        myInterface.Category.GetThisType());
+                        myCategory.GetThisType());
                 
                     foreach (CidlParameter parameter in method.Parameters)
                     {
@@ -2014,8 +2021,8 @@ namespace ZALBEVIA.CIDL
 
         public void ParseTxt(string fileName)
         {
-            FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            StreamReader readers = new StreamReader(stream, System.Text.Encoding.Default);
+            using FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+            using StreamReader readers = new StreamReader(stream, System.Text.Encoding.Default);
 
             string line;
             ParserState state = ParserState.Root;

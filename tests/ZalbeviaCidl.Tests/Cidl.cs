@@ -70,7 +70,8 @@ namespace ZALBEVIA.CIDL.Tests
         }
 
         /// <summary>
-        /// Types: IShape inherits IBase; Gfx is native, Disk is not and names its type and itbl.
+        /// Types: IShape inherits IBase; IStore inherits ILoose, which is in no category; Gfx is
+        /// native, Disk is not and names its type and itbl.
         /// </summary>
         public const String Idl = @"<idl>
   <typedef name=""VNPINUMBER"" type=""long""/>
@@ -85,7 +86,11 @@ namespace ZALBEVIA.CIDL.Tests
       <parameter name=""area"" type=""VNPINUMBER"" vector=""out""/>
     </method>
   </interface>
+  <interface name=""ILoose"">
+    <method name=""Load"" type=""VNPIRESULT""/>
+  </interface>
   <interface name=""IStore"">
+    <inherits name=""ILoose""/>
     <method name=""Save"" type=""VNPIRESULT""/>
   </interface>
   <category name=""Gfx"">
@@ -98,7 +103,8 @@ namespace ZALBEVIA.CIDL.Tests
 </idl>";
 
         /// <summary>
-        /// Classes: public Circle, hidden Ring that inherits Circle and overrides Area, public File.
+        /// Classes: public Circle, hidden Ring that inherits Circle and overrides Area, public File,
+        /// and Loose, which is in no category.
         /// </summary>
         public const String Odl = @"<odl>
   <include file=""{dir}/shapes.idl""/>
@@ -119,8 +125,12 @@ namespace ZALBEVIA.CIDL.Tests
   </class>
   <class name=""File"" category=""Disk"" clid=""2"" modifier=""public"">
     <interface name=""IStore"">
+      <method name=""Load"" target=""File_Load""/>
       <method name=""Save"" target=""File_Save""/>
     </interface>
+  </class>
+  <class name=""Loose"">
+    <method name=""Go"" type=""VNPIRESULT"" modifier=""public""/>
   </class>
 </odl>";
 

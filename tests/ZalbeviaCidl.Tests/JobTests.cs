@@ -18,6 +18,7 @@ namespace ZALBEVIA.CIDL.Tests
                 + "   VNPIRESULT ( __ZALBEVIA_CALLTYPE __ZALBEVIA_PTR Open )( _root_Gfx __ZALBEVIA_PTR __ZALBEVIA_VAL Object, VNPINUMBER __ZALBEVIA_VAL mode);\n"
                 + "   VNPIRESULT ( __ZALBEVIA_CALLTYPE __ZALBEVIA_PTR Area )( _root_Gfx __ZALBEVIA_PTR __ZALBEVIA_VAL Object, VNPINUMBER __ZALBEVIA_PTR area);\n"
                 + "}  _vtbl_IShape;", text);
+            Assert.Contains("__ZALBEVIA_PTR Load )( DiskRef __ZALBEVIA_VAL Object);\n   VNPIRESULT ( __ZALBEVIA_CALLTYPE __ZALBEVIA_PTR Save )", text);
             Assert.Contains("    const _vtbl_IShape __ZALBEVIA_PTR IShape;\n} _itbl_Gfx;", text);
             Assert.Contains("typedef struct _s_root_Gfx {\n    const _itbl_Gfx __ZALBEVIA_PTR __ZALBEVIA_VAL itbl;\n} _root_Gfx;", text);
             Assert.Contains("typedef struct _s_root_Disk {\n    VNPINUMBER __ZALBEVIA_VAL clid;\n} _root_Disk;", text);
@@ -37,6 +38,7 @@ namespace ZALBEVIA.CIDL.Tests
             Assert.Contains("extern const _itbl_Disk __ZALBEVIA_PTR ctbl_Disk[];", text);
             Assert.Contains("typedef struct _s_Circle {\n    _root_Gfx root;\n    VNPINUMBER __ZALBEVIA_VAL radius;\n} Circle;", text);
             Assert.Contains("VNPIRESULT __ZALBEVIA_CALLTYPE Circle__Area( _root_Gfx __ZALBEVIA_PTR __ZALBEVIA_VAL Object, VNPINUMBER __ZALBEVIA_PTR area);", text);
+            Assert.Contains("VNPIRESULT __ZALBEVIA_CALLTYPE Loose__Go( VNPIVOID __ZALBEVIA_PTR __ZALBEVIA_VAL Object);", text);
             Assert.Contains("#define ITBL__Ring &itbl_Ring", text);
             Assert.Contains("DiskItbl __ZALBEVIA_CALLTYPE get_itbl_File();", text);
             Assert.Contains("#define CLID__Circle 1", text);
@@ -84,6 +86,7 @@ namespace ZALBEVIA.CIDL.Tests
             // A shared method works on _object alone.
             Assert.Contains("VNPINUMBER __ZALBEVIA_PTR area)\n{\n//<zalbevia:locals>", text);
             Assert.Equal(1, text.Split("name=\"Circle_Open\"").Length - 1);
+            Assert.Contains("VNPIRESULT __ZALBEVIA_CALLTYPE Loose__Go(VNPIVOID __ZALBEVIA_PTR __ZALBEVIA_VAL _object)", text);
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace ZALBEVIA.CIDL.Tests
         }
 
         [Fact]
-        public void LoadXmlReportsMissingFile()
+        public void MissingFileIsReportedAndWritesNoOutput()
         {
             using Cidl cidl = new Cidl();
             bool loaded = true;
@@ -46,6 +46,9 @@ namespace ZALBEVIA.CIDL.Tests
 
             Assert.False(loaded);
             Assert.Contains("FileNotFoundException", text);
+
+            Cidl.Console(() => CidlDocument.Main(new String[] { "/h", cidl.PathOf("none.idl"), cidl.PathOf("out") }));
+            Assert.False(File.Exists(cidl.PathOf("out")));
         }
 
         [Fact]
