@@ -1,7 +1,5 @@
 using System;
 
-using String = System.String;
-
 namespace ZALBEVIA.CIDL
 {
     public class CidlEntry

@@ -1,7 +1,4 @@
 using System;
-using System.Text;
-
-using StringBuilder = System.Text.StringBuilder;
 
 namespace ZALBEVIA.CIDL
 {
