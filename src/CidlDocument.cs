@@ -1577,7 +1577,7 @@ namespace ZALBEVIA.CIDL
 
             foreach (CidlInterface cla in Interfaces)
             {
-                GenIdlIterface(cla);
+                GenIdlInterface(cla);
             }
 
             HeaderWriter.WriteLine();
@@ -1663,7 +1663,7 @@ namespace ZALBEVIA.CIDL
             HeaderWriter.WriteLine("}} _root_{0};", myCategory.Name);
         }
 
-        public void GenIdlIterface(CidlInterface myInterface)
+        public void GenIdlInterface(CidlInterface myInterface)
         {
             if (myInterface.Category == null)
                 return;
@@ -1679,7 +1679,7 @@ namespace ZALBEVIA.CIDL
             {
                 if (nI != null)
                 {
-                    GenIdlIterface(nI);
+                    GenIdlInterface(nI);
                 }
             }
 
@@ -1967,7 +1967,7 @@ namespace ZALBEVIA.CIDL
             {
                 if (!cls.Global)
                 {
-                    // The clone is iterated because AdjustIterface adds entries to cls.Interfaces,
+                    // The clone is iterated because AdjustInterface adds entries to cls.Interfaces,
                     // and changing the collection while looping over it directly would break the
                     // enumeration.
                     foreach (ClonInterface us in cls.Interfaces.Clone())
@@ -1976,7 +1976,7 @@ namespace ZALBEVIA.CIDL
                         {
                             if (nI != null)
                             {
-                                AdjustIterface(cls, nI, us.Master);
+                                AdjustInterface(cls, nI, us.Master);
                             }
                         }
                     }
@@ -1989,7 +1989,7 @@ namespace ZALBEVIA.CIDL
         /// Walks the whole inheritance chain below myInterface, so every ancestor of a class
         /// interface gets a ClonInterface entry that resolves to myTarget.
         /// </summary>
-        public void AdjustIterface(CidlClass myClass, CidlInterface myInterface, CidlInterface myTarget)
+        public void AdjustInterface(CidlClass myClass, CidlInterface myInterface, CidlInterface myTarget)
         {
             ClonInterface intf = IsolatedInterface(myClass.Interfaces, myInterface.Name);
 
@@ -2005,7 +2005,7 @@ namespace ZALBEVIA.CIDL
             {
                 if (nI != null)
                 {
-                    AdjustIterface(myClass, nI, myTarget);
+                    AdjustInterface(myClass, nI, myTarget);
                 }
             }
         }
