@@ -72,43 +72,37 @@ namespace ZALBEVIA.CIDL
             if (args.Length == 3)
             {
                 DateTime nowTime = DateTime.Now;
-                string fileBegines;
+                string guardToken;
                 string fileKind;
                 bool modeTemplate = false;
                 bool modeImplement = false;
-                bool modeExplicit = false;
+                bool modeCompletion = false;
                 bool modeForward = false;
                 bool modeReverse = false;
 
-                // The loop runs once; break after the switch leaves it, and an unknown switch
-                // returns.
-                for (;;)
+                switch(args[0])
                 {
-                    switch(args[0])
-                    {
-                    case "/h":
-                        break;
-                    case "/t":
-                        modeTemplate = true;
-                        break;
-                    case "/i":
-                        modeImplement = true;
-                        break;
-                    case "/c":
-                        modeExplicit = true;
-                        break;
-                    case "/f":
-                        modeForward = true;
-                        break;
-                    case "/r":
-                        modeReverse = true;
-                        break;
-                    default:
-                        ShowHelp();
-                        Console.WriteLine("wrong switch error");
-                        return;
-                    }
+                case "/h":
                     break;
+                case "/t":
+                    modeTemplate = true;
+                    break;
+                case "/i":
+                    modeImplement = true;
+                    break;
+                case "/c":
+                    modeCompletion = true;
+                    break;
+                case "/f":
+                    modeForward = true;
+                    break;
+                case "/r":
+                    modeReverse = true;
+                    break;
+                default:
+                    ShowHelp();
+                    Console.WriteLine("wrong switch error");
+                    return;
                 }
 
                 // Reverse mode reads a stub file rather than XML and writes only odl function
@@ -154,7 +148,7 @@ namespace ZALBEVIA.CIDL
                     TemplWriter = null;
                     return;
                 }
-                else if (modeImplement || modeExplicit)
+                else if (modeImplement || modeCompletion)
                 {
                     fileKind = "MODULE";
                 }
@@ -166,12 +160,12 @@ namespace ZALBEVIA.CIDL
                 // The include-guard token mixes the hash of the output path with the hash of the
                 // current time, so each run yields a different guard name; two outputs written to
                 // the same path at different times still get distinct guards.
-                fileBegines = String.Format("{0:X8}", args[2].GetHashCode()) + "_" + String.Format("{0:X8}", nowTime.GetHashCode());
+                guardToken = String.Format("{0:X8}", args[2].GetHashCode()) + "_" + String.Format("{0:X8}", nowTime.GetHashCode());
                 HeaderStream  = new FileStream(args[2], FileMode.Create, FileAccess.Write | FileAccess.Read);
                 HeaderWriter = new StreamWriter(HeaderStream, System.Text.Encoding.Default);
 
-                HeaderWriter.WriteLine("#ifndef __ZALBEVIA_{0}_{1}_INCLUDED__", fileBegines, fileKind);
-                HeaderWriter.WriteLine("#define __ZALBEVIA_{0}_{1}_INCLUDED__", fileBegines, fileKind);
+                HeaderWriter.WriteLine("#ifndef __ZALBEVIA_{0}_{1}_INCLUDED__", guardToken, fileKind);
+                HeaderWriter.WriteLine("#define __ZALBEVIA_{0}_{1}_INCLUDED__", guardToken, fileKind);
                 HeaderWriter.WriteLine();
 
                 HeaderWriter.WriteLine("// {0}", constZalbeviaCidlCopyright);
@@ -182,7 +176,7 @@ namespace ZALBEVIA.CIDL
                 
                 // Only header outputs get the extern "C" wrapper; module outputs contain
                 // definitions.
-                if (!modeImplement && !modeExplicit)
+                if (!modeImplement && !modeCompletion)
                 {
                     HeaderWriter.WriteLine("#ifdef __cplusplus");
                     HeaderWriter.WriteLine("extern \"C\" {");
@@ -200,7 +194,7 @@ namespace ZALBEVIA.CIDL
                     {
                         GenerateFwd(false);
                     }
-                    else if (modeExplicit)
+                    else if (modeCompletion)
                     {
                         GenerateTxt();
                     }
@@ -214,7 +208,7 @@ namespace ZALBEVIA.CIDL
                     GenerateIdl();
                 }
                 
-                if (!modeImplement && !modeExplicit)
+                if (!modeImplement && !modeCompletion)
                 {
                     HeaderWriter.WriteLine("#ifdef __cplusplus");
                     HeaderWriter.WriteLine("}");
@@ -222,7 +216,7 @@ namespace ZALBEVIA.CIDL
                     HeaderWriter.WriteLine();
                 }
 
-                HeaderWriter.WriteLine("#endif //  __ZALBEVIA_{0}_{1}_INCLUDED__", fileBegines, fileKind);
+                HeaderWriter.WriteLine("#endif //  __ZALBEVIA_{0}_{1}_INCLUDED__", guardToken, fileKind);
                 HeaderWriter.Flush();
                 HeaderWriter.Close();
             }
