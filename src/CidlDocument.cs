@@ -427,9 +427,9 @@ namespace ZALBEVIA.CIDL
                 xlst = xDoc.SelectNodes("idl/typedef");
                 foreach (XmlNode node in xlst)
                 {
-                    CidlMember Dummy = new CidlMember(node.Attributes["name"].Value, node.Attributes["type"].Value);
-                    Dummy.Vector = "idl";
-                    TypeDefs.Add(Dummy);
+                    CidlMember typeDef = new CidlMember(node.Attributes["name"].Value, node.Attributes["type"].Value);
+                    typeDef.Vector = "idl";
+                    TypeDefs.Add(typeDef);
                 }
                 
                 xlst = xDoc.SelectNodes("idl/interface");
@@ -517,9 +517,9 @@ namespace ZALBEVIA.CIDL
                 xlst = xDoc.SelectNodes("odl/typedef");
                 foreach (XmlNode node in xlst)
                 {
-                    CidlMember Dummy = new CidlMember(node.Attributes["name"].Value, node.Attributes["type"].Value);
-                    Dummy.Vector = "odl";
-                    TypeDefs.Add(Dummy);
+                    CidlMember typeDef = new CidlMember(node.Attributes["name"].Value, node.Attributes["type"].Value);
+                    typeDef.Vector = "odl";
+                    TypeDefs.Add(typeDef);
                 }
 
                 XmlAttribute LAttr;
@@ -1065,13 +1065,13 @@ namespace ZALBEVIA.CIDL
 
             foreach (CidlFunction fn in Functions)
             {
-                CidlMethod mmparent = fn.Method;
+                CidlMethod method = fn.Method;
                 
-                if (mmparent != null)
+                if (method != null)
                 {
                     // fn.Class is dereferenced before the null check on the next line; a function
                     // bound to a method always has a class set by IsolateFunction.
-                    string LModifier = fn.Class.FindFunction(mmparent).Modifier;
+                    string LModifier = fn.Class.FindFunction(method).Modifier;
 
                     if (fn.Class != null && fn.Class.Global == false)
                     {
@@ -1081,10 +1081,10 @@ namespace ZALBEVIA.CIDL
                         {
                             if (LModifier == null || !CidlKnownModifiers.IsImport(LModifier))
                             {
-                                HeaderWriter.Write("{0} __ZALBEVIA_CALLTYPE {1}( {2} __ZALBEVIA_VAL Object", mmparent.Type, fn.Name,
+                                HeaderWriter.Write("{0} __ZALBEVIA_CALLTYPE {1}( {2} __ZALBEVIA_VAL Object", method.Type, fn.Name,
                                     (fn.Class.Category == null) ? "VNPIVOID __ZALBEVIA_PTR" : fn.Class.Category.GetThisType());
 
-                                foreach (CidlParameter param in mmparent.Parameters)
+                                foreach (CidlParameter param in method.Parameters)
                                 {
                                     string vec = DecodeVector(param.Vector);
                                     HeaderWriter.Write(", {0}{1} {2}", param.Type, vec, param.Name);
@@ -1266,7 +1266,7 @@ namespace ZALBEVIA.CIDL
 
         public void GenerateImp()
         {
-            bool dummy;
+            bool first;
                        
             foreach (CidlClass cls in Classes)
             {
@@ -1278,9 +1278,9 @@ namespace ZALBEVIA.CIDL
                         {
                             HeaderWriter.WriteLine("static const _vtbl_{0} vtbl_{1}_{0} = {{", intf.Master.Name, cls.Name);
 
-                            dummy = true;
+                            first = true;
 
-                            GenImpMethods(cls, intf.Master, ref dummy);
+                            GenImpMethods(cls, intf.Master, ref first);
                             
                             HeaderWriter.WriteLine("};");
                             HeaderWriter.WriteLine();
@@ -1291,8 +1291,6 @@ namespace ZALBEVIA.CIDL
                     {
                         HeaderWriter.WriteLine("const _itbl_{0} itbl_{1} = {{", cls.Category.Name, cls.Name);
 
-                        dummy = true;
-                        
                         // Item order must match _itbl_ in GenIdlCategory: size, base, init, kill,
                         // then one vtable per category interface.
                         HeaderWriter.WriteLine("  {0} sizeof({1})", " ", cls.Name);
@@ -1315,17 +1313,17 @@ namespace ZALBEVIA.CIDL
                         else
                             HeaderWriter.WriteLine("  {0} " + "VNPINULL", ",");
 
-                        // dummy is already false here because the size line opened the
-                        // initializer, so every interface slot starts with a comma.
-                        dummy = false;
+                        // The size line opened the initializer, so every interface slot starts
+                        // with a comma.
+                        first = false;
 
                         foreach (CidlInterface intf in cls.Category.Interfaces)
                         {
                             string delimiter;
 
-                            if (dummy)
+                            if (first)
                             {
-                                dummy = false;
+                                first = false;
                                 delimiter = " ";
                             }
                             else
@@ -1399,16 +1397,16 @@ namespace ZALBEVIA.CIDL
                         }
                     }
                     
-                    dummy = true;
+                    first = true;
                     HeaderWriter.WriteLine("const _itbl_{0} __ZALBEVIA_PTR ctbl_{0}[] = {{", category.Name);
 
                     for (int i = 0; i < Items.Count; i++)
                     {
                         string delimiter;
 
-                        if (dummy)
+                        if (first)
                         {
-                            dummy = false;
+                            first = false;
                             delimiter = " ";
                         }
                         else
@@ -1451,42 +1449,42 @@ namespace ZALBEVIA.CIDL
         }
 
         /// <summary>
-        /// f is shared by reference across the recursion, so only the very first entry of the whole
-        /// vtable has no leading comma.
+        /// first is shared by reference across the recursion, so only the very first entry of the
+        /// whole vtable has no leading comma.
         /// </summary>
-        public void GenImpMethods(CidlClass myClass, CidlInterface myInterface, ref bool f)
+        public void GenImpMethods(CidlClass myClass, CidlInterface myInterface, ref bool first)
         {
             foreach (CidlInterface nI in myInterface.Inherits)
             {
                 if (nI != null)
                 {
-                    GenImpMethods(myClass, nI, ref f);
+                    GenImpMethods(myClass, nI, ref first);
                 }
             }
 
             foreach (CidlMethod nM in myInterface.Methods)
             {
-                string del;
+                string delimiter;
 
                 // Every interface method needs a binding in the class, or FindFunction returns
                 // null and this throws.
                 CidlFunction fn = myClass.FindFunction(nM).Function;
 
-                if (f)
+                if (first)
                 {
-                    f = false;
-                    del = " ";
+                    first = false;
+                    delimiter = " ";
                 }
                 else
-                    del = ",";
+                    delimiter = ",";
 
                 if (fn == null)
                 {
-                    HeaderWriter.WriteLine("  {0} " + "VNPINULL", del);
+                    HeaderWriter.WriteLine("  {0} " + "VNPINULL", delimiter);
                 }
                 else
                 {
-                    HeaderWriter.WriteLine("  {0} {1}", del, fn.Name);
+                    HeaderWriter.WriteLine("  {0} {1}", delimiter, fn.Name);
                 }
             }
         }
@@ -2016,13 +2014,13 @@ namespace ZALBEVIA.CIDL
         public void ParseTxt(string fileName)
         {
             using FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            using StreamReader readers = new StreamReader(stream, System.Text.Encoding.Default);
+            using StreamReader reader = new StreamReader(stream, System.Text.Encoding.Default);
 
             string line;
             ParserState state = ParserState.Root;
             CidlFunction fnc = null;
             
-            while ((line = readers.ReadLine()) != null)
+            while ((line = reader.ReadLine()) != null)
             {
                 // A function marker is recognised only when its name attribute holds a
                 // double-quoted value; the text between the first pair of quotes after "name"
@@ -2104,9 +2102,9 @@ namespace ZALBEVIA.CIDL
                     // The type is taken only up to the first space, so a pointer written as "int
                     // __ZALBEVIA_PTR p" gives type "int" and name "__ZALBEVIA_PTR p"; the vector is not
                     // recovered.
-                    string[] CbTypes = lLine.Split(new char[]{';'});
+                    string[] declarations = lLine.Split(new char[]{';'});
                     
-                    foreach (string T in CbTypes)
+                    foreach (string T in declarations)
                     {
                         string TT = T.Trim();
 
@@ -2115,9 +2113,9 @@ namespace ZALBEVIA.CIDL
                         {
                             string tType = TT.Substring(0, i);
                             string tNames = TT.Substring(i + 1);
-                            string[] CbNames = tNames.Split( new char[]{ ',' } );
+                            string[] names = tNames.Split( new char[]{ ',' } );
                             
-                            foreach (string n in CbNames)
+                            foreach (string n in names)
                             {
                                 // fnc is set by the function marker; a locals block that appears
                                 // before any function marker leaves it null and the add throws.
@@ -2141,7 +2139,7 @@ namespace ZALBEVIA.CIDL
                 }
             }
 
-            readers.Close();
+            reader.Close();
             stream.Close();
         }
 
