@@ -162,16 +162,16 @@ namespace ZALBEVIA.CIDL
                 // the same path at different times still get distinct guards.
                 guardToken = String.Format("{0:X8}", args[2].GetHashCode()) + "_" + String.Format("{0:X8}", nowTime.GetHashCode());
                 HeaderStream  = new FileStream(args[2], FileMode.Create, FileAccess.Write | FileAccess.Read);
-                HeaderWriter = new StreamWriter(HeaderStream, System.Text.Encoding.Default);
+                HeaderWriter = new StreamWriter(HeaderStream, Encoding.Default);
 
                 HeaderWriter.WriteLine("#ifndef __ZALBEVIA_{0}_{1}_INCLUDED__", guardToken, fileKind);
                 HeaderWriter.WriteLine("#define __ZALBEVIA_{0}_{1}_INCLUDED__", guardToken, fileKind);
                 HeaderWriter.WriteLine();
 
                 HeaderWriter.WriteLine("// {0}", constZalbeviaCidlCopyright);
-                HeaderWriter.WriteLine("// generated {0}", nowTime.ToString());
+                HeaderWriter.WriteLine("// generated {0}", nowTime);
                 HeaderWriter.WriteLine();
-                HeaderWriter.WriteLine("// Copyright (C) Ralrizo Fenralio 2003-{0}. All rights reserved.", nowTime.Year.ToString());
+                HeaderWriter.WriteLine("// Copyright (C) Ralrizo Fenralio 2003-{0}. All rights reserved.", nowTime.Year);
                 HeaderWriter.WriteLine();
                 
                 // Only header outputs get the extern "C" wrapper; module outputs contain
@@ -418,7 +418,7 @@ namespace ZALBEVIA.CIDL
                     targetAttr = node.Attributes["target"];
                     // Included files are loaded before this file's own declarations, so interfaces
                     // and classes they declare already exist when this file refers to them.
-                    if (!LoadXml(attr.Value.ToString(), IncludeLevel + 1,  (targetAttr != null) ?  targetAttr.Value : null))
+                    if (!LoadXml(attr.Value, IncludeLevel + 1,  (targetAttr != null) ?  targetAttr.Value : null))
                     {
                         return false;
                     }
@@ -826,22 +826,22 @@ namespace ZALBEVIA.CIDL
         {
             if (vector == "val")
             {
-                return (" " + "__ZALBEVIA_VAL");
+                return " __ZALBEVIA_VAL";
             }
             else if (vector == "ref")
             {
-                return (" " + "__ZALBEVIA_PTR");
+                return " __ZALBEVIA_PTR";
             }
             else if (vector == "dbl")
             {
-                return (" " + "__ZALBEVIA_PTR __ZALBEVIA_PTR");
+                return " __ZALBEVIA_PTR __ZALBEVIA_PTR";
             }
             else if (vector == "out")
             {
-                return (" " + "__ZALBEVIA_PTR");
+                return " __ZALBEVIA_PTR";
             }
 
-            return ("");
+            return "";
         }
 
         public void GenerateFunction(CidlFunction myFunction, bool exclude)
@@ -904,7 +904,7 @@ namespace ZALBEVIA.CIDL
                         {
                             // Shared methods get no typed object local or cast; the body uses
                             // _object directly.
-                            if (!CidlKnownModifiers.IsShared(myFunction.Class.FindFunction(myMethod).Modifier))
+                            if (!CidlKnownModifiers.IsShared(modifier))
                             {
                                 HeaderWriter.WriteLine("\t{0} __ZALBEVIA_PTR object;", myFunction.Class.Name);
                                 HeaderWriter.WriteLine("");
@@ -1202,7 +1202,7 @@ namespace ZALBEVIA.CIDL
                 {
                     if (!cls.Global && cls.ClassId > 0)
                     {
-                        HeaderWriter.WriteLine("#define CLID__{0} {1}", cls.Name, cls.ClassId.ToString());
+                        HeaderWriter.WriteLine("#define CLID__{0} {1}", cls.Name, cls.ClassId);
                     }
                 }
             }
@@ -1228,8 +1228,7 @@ namespace ZALBEVIA.CIDL
                     {
                         if (g_Explicit)
                         {
-                            HeaderWriter.WriteLine("#define CONSTRUCT_ROOT_{0}(p) (p)->clid = CLID__{0}", cls.Name,
-                                cls.Category.GetThisType(true));
+                            HeaderWriter.WriteLine("#define CONSTRUCT_ROOT_{0}(p) (p)->clid = CLID__{0}", cls.Name);
                         }
                         else
                         {
@@ -1298,7 +1297,7 @@ namespace ZALBEVIA.CIDL
                         if (cls.Inherits != null)
                             HeaderWriter.WriteLine("  {0} _ITBL__{1}", ",", cls.Inherits.Name);
                         else
-                            HeaderWriter.WriteLine("  {0} " + "VNPINULL", ",");
+                            HeaderWriter.WriteLine("  {0} VNPINULL", ",");
 
                         // Constructor and destructor are looked up by the fixed keys "NULL..init"
                         // and "NULL..kill", which FullName produces for methods that belong to no
@@ -1306,12 +1305,12 @@ namespace ZALBEVIA.CIDL
                         if (cls.Functions.ContainsKey("NULL..init"))
                             HeaderWriter.WriteLine("  {0} {1}", ",", (cls.Functions["NULL..init"] as ClonFunction).Function.Name);
                         else
-                            HeaderWriter.WriteLine("  {0} " + "VNPINULL", ",");
+                            HeaderWriter.WriteLine("  {0} VNPINULL", ",");
                         
                         if (cls.Functions.ContainsKey("NULL..kill"))
                             HeaderWriter.WriteLine("  {0} {1}", ",", (cls.Functions["NULL..kill"] as ClonFunction).Function.Name);
                         else
-                            HeaderWriter.WriteLine("  {0} " + "VNPINULL", ",");
+                            HeaderWriter.WriteLine("  {0} VNPINULL", ",");
 
                         // The size line opened the initializer, so every interface slot starts
                         // with a comma.
@@ -1336,7 +1335,7 @@ namespace ZALBEVIA.CIDL
 
                             if (lin == null)
                             {
-                                HeaderWriter.WriteLine("  {0} " + "VNPINULL", delimiter);
+                                HeaderWriter.WriteLine("  {0} VNPINULL", delimiter);
                             }
                             else 
                             {
@@ -1354,7 +1353,7 @@ namespace ZALBEVIA.CIDL
                                     int offs = lin.Target.OffsetInterface(intf, ref delta);
                                     if (offs < 0)
                                     {
-                                        HeaderWriter.WriteLine("  {0} " + "VNPINULL", delimiter);
+                                        HeaderWriter.WriteLine("  {0} VNPINULL", delimiter);
                                     }
                                     else
                                     {
@@ -1422,7 +1421,7 @@ namespace ZALBEVIA.CIDL
                         }
                         else
                         {
-                            HeaderWriter.WriteLine("  {0} " + "VNPINULL", delimiter);
+                            HeaderWriter.WriteLine("  {0} VNPINULL", delimiter);
                         }
                     }
 
@@ -1480,7 +1479,7 @@ namespace ZALBEVIA.CIDL
 
                 if (fn == null)
                 {
-                    HeaderWriter.WriteLine("  {0} " + "VNPINULL", delimiter);
+                    HeaderWriter.WriteLine("  {0} VNPINULL", delimiter);
                 }
                 else
                 {
@@ -1491,11 +1490,11 @@ namespace ZALBEVIA.CIDL
 
         private void WriteForwardTypeDef(StreamWriter writer, string name, string type)
         {
-            HeaderWriter.WriteLine("#ifndef __{0}_FWD_DEFINED__", name);
-            HeaderWriter.WriteLine("#define __{0}_FWD_DEFINED__", name);
-            HeaderWriter.WriteLine("typedef {1} {0};", name, type);
-            HeaderWriter.WriteLine("#endif \t/* __{0}_FWD_DEFINED__ */", name );
-            HeaderWriter.WriteLine();
+            writer.WriteLine("#ifndef __{0}_FWD_DEFINED__", name);
+            writer.WriteLine("#define __{0}_FWD_DEFINED__", name);
+            writer.WriteLine("typedef {1} {0};", name, type);
+            writer.WriteLine("#endif \t/* __{0}_FWD_DEFINED__ */", name );
+            writer.WriteLine();
         }	
 
         public void GenerateIdl()
@@ -1601,7 +1600,7 @@ namespace ZALBEVIA.CIDL
                     {
                         if (g_Explicit)
                         {
-                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(p)->clid]->{0})", cla.Name, cla.Category.Name, cla.Category.GetThisType(true));
+                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(p)->clid]->{0})", cla.Name, cla.Category.Name);
                         }
                         else
                         {
@@ -2014,7 +2013,7 @@ namespace ZALBEVIA.CIDL
         public void ParseTxt(string fileName)
         {
             using FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            using StreamReader reader = new StreamReader(stream, System.Text.Encoding.Default);
+            using StreamReader reader = new StreamReader(stream, Encoding.Default);
 
             string line;
             ParserState state = ParserState.Root;
@@ -2138,9 +2137,6 @@ namespace ZALBEVIA.CIDL
                     }
                 }
             }
-
-            reader.Close();
-            stream.Close();
         }
 
     	public void GenerateFdl()

@@ -60,11 +60,10 @@ namespace ZALBEVIA.CIDL
         /// </summary>
         public CidlMethod FindMethod(String MethodName)
         {
-            CidlMethod Method = null;
+            CidlMethod Method;
 
             if (Methods.ContainsKey(MethodName)) {
-                Method = (CidlMethod)Methods[MethodName];
-                return Method;
+                return (CidlMethod)Methods[MethodName];
             }
 
             foreach (CidlInterface ibase in Inherits) {
