@@ -58,8 +58,8 @@ namespace ZALBEVIA.CIDL
         {
             if (args.Length == 3)
             {
-                CidlDocument P = new CidlDocument();
-                P.Run(args);
+                CidlDocument document = new CidlDocument();
+                document.Run(args);
             }
             else
             {
@@ -555,16 +555,16 @@ namespace ZALBEVIA.CIDL
                         {
                             CidlFunction Function = NotifiedFunction(fn.Attributes["name"].Value);
 
-                            XmlNodeList xlstHelpers = fn.SelectNodes("local");
-                            if (xlstHelpers != null)
+                            XmlNodeList xlstLocals = fn.SelectNodes("local");
+                            if (xlstLocals != null)
                             {
-                                foreach (XmlNode nH in xlstHelpers)
+                                foreach (XmlNode nL in xlstLocals)
                                 {
-                                    CidlMember Helper = new CidlMember(nH.Attributes["name"].Value, nH.Attributes["type"].Value);
-                                    XmlNode nVec = nH.Attributes["vector"];
+                                    CidlMember local = new CidlMember(nL.Attributes["name"].Value, nL.Attributes["type"].Value);
+                                    XmlNode nVec = nL.Attributes["vector"];
                                     if (nVec != null)
-                                        Helper.Vector = nVec.Value;
-                                    Function.Locals.Add(Helper.Name, Helper);
+                                        local.Vector = nVec.Value;
+                                    Function.Locals.Add(local.Name, local);
                                 }
                             }
 
@@ -1566,9 +1566,9 @@ namespace ZALBEVIA.CIDL
 
             HeaderWriter.WriteLine();
 
-            foreach (CidlInterface cla in Interfaces)
+            foreach (CidlInterface intf in Interfaces)
             {
-                GenIdlInterface(cla);
+                GenIdlInterface(intf);
             }
 
             HeaderWriter.WriteLine();
@@ -1580,31 +1580,31 @@ namespace ZALBEVIA.CIDL
 
             HeaderWriter.WriteLine();
 
-            foreach (CidlInterface cla in Interfaces)
+            foreach (CidlInterface intf in Interfaces)
             {
-                if (cla.Category != null)
+                if (intf.Category != null)
                 {
-                    if (cla.Category.Native)
+                    if (intf.Category.Native)
                     {
                         if (g_Explicit)
                         {
-                            HeaderWriter.WriteLine("#define T__{0}(i) ((i)->{0})", cla.Name);
-                            HeaderWriter.WriteLine("#define Q__{0}(p) ((p)->itbl->{0})", cla.Name);
+                            HeaderWriter.WriteLine("#define T__{0}(i) ((i)->{0})", intf.Name);
+                            HeaderWriter.WriteLine("#define Q__{0}(p) ((p)->itbl->{0})", intf.Name);
                         }
                         else
                         {
-                            HeaderWriter.WriteLine("#define Q__{0}(p) ((({1})(p))[-1].itbl->{0})", cla.Name, cla.Category.GetThisType(true));
+                            HeaderWriter.WriteLine("#define Q__{0}(p) ((({1})(p))[-1].itbl->{0})", intf.Name, intf.Category.GetThisType(true));
                         }
                     }
                     else
                     {
                         if (g_Explicit)
                         {
-                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(p)->clid]->{0})", cla.Name, cla.Category.Name);
+                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(p)->clid]->{0})", intf.Name, intf.Category.Name);
                         }
                         else
                         {
-                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(({2})(p))[-1].clid]->{0})", cla.Name, cla.Category.Name, cla.Category.GetThisType(true));
+                            HeaderWriter.WriteLine("#define Q__{0}(p) (ctbl_{1}[(({2})(p))[-1].clid]->{0})", intf.Name, intf.Category.Name, intf.Category.GetThisType(true));
                         }
                     }
                 }
